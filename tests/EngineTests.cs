@@ -24,7 +24,6 @@ public sealed class EngineTests : IDisposable
     public EngineTests()
     {
         root = Path.Combine(dir, "install"); zip = Path.Combine(dir, "release.zip");
-        Directory.CreateDirectory(Path.Combine(root, "config"));
         foreach (var f in new[] { "config/startup.json", "config/startup.json.sig", "SolleliaLauncher.exe" }) Write(root, f, "old");
         Write(root, "manifest.test.json", "manifest");
     }
