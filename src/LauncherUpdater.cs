@@ -105,7 +105,7 @@ namespace Sollelia.LauncherUpdate
             }
             // manifest.test.json must ship with the baseline hash as its own hash. After the
             // update, the file still matches, and a later catalog with the same baseline passes
-            // the check on line 125.
+            // the baseline check in Apply.
             if (total > 96L * 1048576L || !(names.Contains("SolleliaLauncher.exe") && names.Contains("config/startup.json")
               && names.Contains("config/startup.json.sig")) || !Regex.IsMatch(c.BaselineManifestSHA256 ?? "", @"\A[A-Fa-f0-9]{64}\z") ||
               !c.Files.Any(f => f.Path == "manifest.test.json" && f.SHA256.Equals(c.BaselineManifestSHA256, StringComparison.OrdinalIgnoreCase)))
